@@ -263,7 +263,7 @@ namespace BelbeTor
             else if (e.KeyChar == (char)System.Windows.Forms.Keys.Escape)
                 EnqueueSpecialKeyPress(eSpecialKey.Escape);
             else if (e.KeyChar == (char)System.Windows.Forms.Keys.Enter)
-                EnqueueSpecialKeyPress(eSpecialKey.Return);
+                EnqueueSpecialKeyPress(eSpecialKey.Enter);
             else
             {
                 if (e.KeyChar >= ' ')
@@ -289,25 +289,25 @@ namespace BelbeTor
 
             // Send all shift / control capital forms
             if (e.KeyCode == System.Windows.Forms.Keys.ControlKey)
-                EnqueueKeyUp(eKey.CONTROL);
+                EnqueueKeyUp(eKey.Control);
             else
                 if (e.KeyCode == System.Windows.Forms.Keys.ShiftKey)
-                    EnqueueKeyUp(eKey.SHIFT);
+                    EnqueueKeyUp(eKey.Shift);
                 else
                     if (e.KeyCode == System.Windows.Forms.Keys.Alt)
-                        EnqueueKeyUp(eKey.ALT);
+                        EnqueueKeyUp(eKey.Alt);
                     else
                         if (e.KeyCode == System.Windows.Forms.Keys.Left)
-                            EnqueueKeyUp(eKey.LEFT);
+                            EnqueueKeyUp(eKey.Left);
                         else
                             if (e.KeyCode == System.Windows.Forms.Keys.Right)
-                                EnqueueKeyUp(eKey.RIGHT);
+                                EnqueueKeyUp(eKey.Right);
                             else
                                 if (e.KeyCode == System.Windows.Forms.Keys.Up)
-                                    EnqueueKeyUp(eKey.UP);
+                                    EnqueueKeyUp(eKey.Up);
                                 else
                                     if (e.KeyCode == System.Windows.Forms.Keys.Down)
-                                        EnqueueKeyUp(eKey.DOWN);
+                                        EnqueueKeyUp(eKey.Down);
         }
         private void OnKeyDown(object sender, KeyEventArgs e)
         {
@@ -328,25 +328,25 @@ namespace BelbeTor
 
             // Check control scancode events.
             if (e.KeyCode == System.Windows.Forms.Keys.ControlKey)
-                EnqueueKeyDown(eKey.CONTROL);
+                EnqueueKeyDown(eKey.Control);
             else
                 if (e.KeyCode == System.Windows.Forms.Keys.ShiftKey)
-                    EnqueueKeyDown(eKey.SHIFT);
+                    EnqueueKeyDown(eKey.Shift);
                 else
                     if (e.KeyCode == System.Windows.Forms.Keys.Alt)
-                        EnqueueKeyDown(eKey.ALT);
+                        EnqueueKeyDown(eKey.Alt);
                     else
                         if (e.KeyCode == System.Windows.Forms.Keys.Left)
-                            EnqueueKeyDown(eKey.LEFT);
+                            EnqueueKeyDown(eKey.Left);
                         else
                             if (e.KeyCode == System.Windows.Forms.Keys.Right)
-                                EnqueueKeyDown(eKey.RIGHT);
+                                EnqueueKeyDown(eKey.Right);
                             else
                                 if (e.KeyCode == System.Windows.Forms.Keys.Up)
-                                    EnqueueKeyDown(eKey.UP);
+                                    EnqueueKeyDown(eKey.Up);
                                 else
                                     if (e.KeyCode == System.Windows.Forms.Keys.Down)
-                                        EnqueueKeyDown(eKey.DOWN);
+                                        EnqueueKeyDown(eKey.Down);
                                     else
                                         if (e.KeyCode == System.Windows.Forms.Keys.F1)
                                             EnqueueSpecialKeyPress(eSpecialKey.F1);
@@ -385,10 +385,10 @@ namespace BelbeTor
                                                                                         EnqueueSpecialKeyPress(eSpecialKey.F12);
                                                                                     else
                                                                                         if (e.KeyCode == System.Windows.Forms.Keys.PageDown)
-                                                                                            EnqueueSpecialKeyPress(eSpecialKey.PAGEDOWN);
+                                                                                            EnqueueSpecialKeyPress(eSpecialKey.PageDown);
                                                                                         else
                                                                                             if (e.KeyCode == System.Windows.Forms.Keys.PageUp)
-                                                                                                EnqueueSpecialKeyPress(eSpecialKey.PAGEUP);
+                                                                                                EnqueueSpecialKeyPress(eSpecialKey.PageUp);
         }
         private void OnMouseUp(object sender, MouseEventArgs e)
         {
@@ -483,10 +483,10 @@ namespace BelbeTor
         private MouseButton ConvertMouseButton(MouseButtons TheButton)
         {
             if (TheButton == MouseButtons.Left)
-                return BelbeTor.MouseButton.Button1;
+                return BelbeTor.MouseButton.Left;
             else
                 if (TheButton == MouseButtons.Right)
-                    return BelbeTor.MouseButton.Button2;
+                    return BelbeTor.MouseButton.Right;
                 else
                     if (TheButton == MouseButtons.Middle)
                         return BelbeTor.MouseButton.Middle;
@@ -578,11 +578,11 @@ namespace BelbeTor
             System.Windows.Forms.Cursor NewCursor;
             switch (TheCursor)
             {
-                case Cursors.Default:
+                case Cursors.Normal:
                     NewCursor = System.Windows.Forms.Cursors.Default;
                     break;
 
-                case Cursors.IBeam:
+                case Cursors.TextSelection:
                     NewCursor = System.Windows.Forms.Cursors.IBeam;
                     break;
 

@@ -28,6 +28,12 @@ namespace BelbeTor
         Queue<PipeMessage> MyEvents;
         bool MyInternalShiftHeldDown = false;
 
+        /// <summary>
+        /// The last frame shown: B,G,R,A rows from the bottom up, as OpenGL reads them.
+        /// </summary>
+        byte[] MyLastFrame;
+        int MyLastFrameWidth, MyLastFrameHeight;
+
         public abstract void CreateWindow(int TheMinimumWidth, int TheMinimumHeight, string TheTitle);
         public abstract void DoEvents();
         /// <summary>
@@ -95,7 +101,20 @@ namespace BelbeTor
 
         public override void Close() { CloseWindow(); }
 
-        public override void SwapBuffers() { SwapBuffer(); }
+        /// <summary>
+        /// The back buffer holds the whole frame only now, as Window clears it after the swap, so
+        /// it is read back here for Screenshot. The front buffer can't serve: software OpenGL
+        /// never fills it.
+        /// </summary>
+        public override void SwapBuffers()
+        {
+            MyLastFrameWidth = ClientSizeWidth();
+            MyLastFrameHeight = ClientSizeHeight();
+            if (MyLastFrame == null || MyLastFrame.Length != 4 * MyLastFrameWidth * MyLastFrameHeight) MyLastFrame = new byte[4 * MyLastFrameWidth * MyLastFrameHeight];
+            OpenGL.glReadPixels(0, 0, MyLastFrameWidth, MyLastFrameHeight, OpenGL.PixelFormat.Bgra, OpenGL.PixelType.UnsignedByte, MyLastFrame);
+
+            SwapBuffer();
+        }
 
         public override int MyClientSizeWidth { get { return ClientSizeWidth(); } }
 
@@ -131,20 +150,14 @@ namespace BelbeTor
         }
 
         /// <summary>
-        /// Reads back the front buffer, which holds what the window shows, as opaque pixels.
+        /// Saves the frame the window shows, as read back at its swap, with opaque pixels.
         /// </summary>
         public override bool Screenshot(string TheSaveLocation)
         {
             try
             {
-                int Width = ClientSizeWidth(), Height = ClientSizeHeight();
-                byte[] Pixels = new byte[4 * Width * Height];
-
-                OpenGL.glReadBuffer(OpenGL.ReadBufferMode.Front);
-                OpenGL.glReadPixels(0, 0, Width, Height, OpenGL.PixelFormat.Bgra, OpenGL.PixelType.UnsignedByte, Pixels);
-                OpenGL.glReadBuffer(OpenGL.ReadBufferMode.Back);
-                OpenGL.glCheckError();
-
+                int Width = MyLastFrameWidth, Height = MyLastFrameHeight;
+                byte[] Pixels = (byte[])MyLastFrame.Clone();
                 for (int i = 3; i < Pixels.Length; i += 4) Pixels[i] = 255;
 
                 using (Bitmap Shot = new Bitmap(Width, Height, PixelFormat.Format32bppArgb))

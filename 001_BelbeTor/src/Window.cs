@@ -615,7 +615,7 @@ namespace BelbeTor
             int NewTY1 = Math.Min(TheY1, TheY2);
             int Distance = 1 + Math.Abs(TheY2 - TheY1);
             if (TheY2 < TheY1) Swap(ref TheColor1, ref TheColor2);
-            FillRectangle(new Rectangle(TheX, NewTY1, 1, Distance), TheColor2, TheColor1, TheColor1, TheColor2);
+            FillRectangle(new Rectangle(TheX, NewTY1, 1, Distance), TheColor1, TheColor1, TheColor2, TheColor2);
         }
         
         public void DrawHorizontalLine (int TheX1, int TheX2, int TheY, Color TheColor)
@@ -630,7 +630,7 @@ namespace BelbeTor
             int NewTX1 = Math.Min(TheX1, TheX2);
             int Distance = 1 + Math.Abs(TheX2 - TheX1);
             if (TheX2 < TheX1) Swap(ref TheColor1, ref TheColor2);
-            FillRectangle(new Rectangle(NewTX1, TheY, Distance, 1), TheColor1, TheColor1, TheColor2, TheColor2);
+            FillRectangle(new Rectangle(NewTX1, TheY, Distance, 1), TheColor1, TheColor2, TheColor1, TheColor2);
         }
 
         public void DrawPoints(Coordinate[] TheCoordinates, Color TheColor) { DrawPoints(TheCoordinates, TheColor, TheCoordinates.Length); }

@@ -33,7 +33,6 @@ namespace FrostInvokes
         public enum ArrayCap : uint { VertexArray = 0x8074, ColorArray = 0x8076 }
         public enum VertexPointerType : uint { Short = 0x1402 }
         public enum ColorPointerType : uint { UnsignedByte = 0x1401 }
-        public enum ReadBufferMode : uint { Front = 0x0404, Back = 0x0405 }
         public enum All : uint { Nearest = 0x2600, Linear = 0x2601 }
 
         [DllImport(MyLibrary)] public static extern void glBindTexture(TextureTarget TheTarget, uint TheTexture);
@@ -41,7 +40,6 @@ namespace FrostInvokes
         [DllImport(MyLibrary)] public static extern void glTexSubImage2D(TextureTarget TheTarget, int TheLevel, int TheX, int TheY, int TheWidth, int TheHeight, PixelFormat TheFormat, PixelType TheType, byte[] ThePixels);
         [DllImport(MyLibrary)] public static extern void glTexParameteri(TextureTarget TheTarget, TextureParameterName TheName, int TheValue);
         [DllImport(MyLibrary)] public static extern void glCopyTexSubImage2D(TextureTarget TheTarget, int TheLevel, int TheXOffset, int TheYOffset, int TheX, int TheY, int TheWidth, int TheHeight);
-        [DllImport(MyLibrary)] public static extern void glReadBuffer(ReadBufferMode TheMode);
         [DllImport(MyLibrary)] public static extern void glReadPixels(int TheX, int TheY, int TheWidth, int TheHeight, PixelFormat TheFormat, PixelType TheType, byte[] ThePixels);
         [DllImport(MyLibrary)] public static extern void glClear(ClearBufferMask TheMask);
         [DllImport(MyLibrary)] public static extern void glEnable(EnableCapp TheCap);

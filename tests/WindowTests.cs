@@ -89,8 +89,15 @@ namespace BelbeTor.Tests
             TheWindow.OnRender = (TheSeconds, TheStage) =>
             {
                 Renders++;
-                if (TheStage == RenderStage.PixelDoubling) TheWindow.FillRectangle(new Rectangle(3, 2, 1, 1), Red);
-                return TheStage == RenderStage.PixelDoubling;
+                // Doubled red, then a full-resolution green pixel, then doubled blue on top.
+                if (TheStage == RenderStage.PixelDoubling) TheWindow.FillRectangle(new Rectangle(3, 2, 2, 1), Red);
+                if (TheStage == RenderStage.RawPostDoublingPreOverlay)
+                {
+                    TheWindow.FillRectangle(new Rectangle(20, 4, 1, 1), Green);
+                    TheWindow.FillRectangle(new Rectangle(8, 4, 1, 1), Green);
+                }
+                if (TheStage == RenderStage.PixelDoublingOverlay) TheWindow.FillRectangle(new Rectangle(4, 2, 1, 1), Blue);
+                return TheStage != RenderStage.RawPostDoublingPreOverlay;
             };
             TheWindow.OnUpdate = TheSeconds =>
             {
@@ -109,11 +116,12 @@ namespace BelbeTor.Tests
             Assert.True(Renders >= 4);
 
             Bitmap Shot = new Bitmap(ShotPath);
+            Func<int, int, Color> Pixel = (TheX, TheY) => Color.FromArgb(Shot.GetPixel(TheX, TheY).ToArgb());
             Assert.Equal(new Size(128, 96), Shot.Size);
-            foreach (Point Corner in new[] { new Point(6, 4), new Point(7, 4), new Point(6, 5), new Point(7, 5) })
-                Assert.Equal(Red.ToArgb(), Shot.GetPixel(Corner.X, Corner.Y).ToArgb());
-            Assert.Equal(Black.ToArgb(), Shot.GetPixel(8, 4).ToArgb());
-            Assert.Equal(Black.ToArgb(), Shot.GetPixel(6, 6).ToArgb());
+            Assert.Equal(new[] { Red, Red, Red, Red, Black }, new[] { Pixel(6, 4), Pixel(7, 4), Pixel(6, 5), Pixel(7, 5), Pixel(6, 6) });
+            Assert.True(TheWindow.MySupportsAdvancedRendering);
+            Assert.Equal(new[] { Green, Black, Black }, new[] { Pixel(20, 4), Pixel(21, 4), Pixel(20, 5) });
+            Assert.Equal(new[] { Blue, Blue, Blue, Blue, Black }, new[] { Pixel(8, 4), Pixel(9, 4), Pixel(8, 5), Pixel(9, 5), Pixel(10, 4) });
         }
 
         [Fact]
@@ -207,9 +215,11 @@ namespace BelbeTor.Tests
         [Fact]
         public void UpdateRewritesSpritePixelsWithinBounds()
         {
+            Texture Own = null;
             Bitmap Shot = Shoot(TheWindow =>
             {
                 TheWindow.Draw(TheWindow.GetSpriteByName("quad"), 0, 0);
+                TheWindow.Draw(new Sprite(Own, new Rectangle(0, 0, 1, 1)), 10, 0);
             }, TheWindow =>
             {
                 UploadTestAtlas(TheWindow);
@@ -221,9 +231,17 @@ namespace BelbeTor.Tests
 
                 Assert.ThrowsAny<Exception>(() => TheWindow.Update(Quad, new Rectangle(1, 1, 2, 1), new[] { Red, Red }));
                 Assert.ThrowsAny<Exception>(() => TheWindow.Update(Quad, new Rectangle(0, 0, 2, 1), Patch));
+
+                // A bare texture, grown and refilled, draws through a sprite of its own.
+                Own = new Texture(2);
+                Own.Resize(4);
+                Own.Update(new Rectangle(0, 0, 1, 1), Window.FormatPixelData(new[] { Green }));
+                Assert.ThrowsAny<Exception>(() => Own.Update(new Rectangle(0, 0, 1, 1), new byte[8]));
             });
 
             Assert.Equal(new[] { Red, Blue, Blue, Red }, new[] { At(Shot, 0, 0), At(Shot, 1, 0), At(Shot, 0, 1), At(Shot, 1, 1) });
+            Assert.Equal(Green, At(Shot, 10, 0));
+            Assert.Equal(4, Own.MySize);
         }
 
         [Fact]
@@ -234,7 +252,7 @@ namespace BelbeTor.Tests
             int Quiet = 0;
             TheWindow.OnUpdate = TheSeconds =>
             {
-                if (Robot == null) Robot = X11.Start("xdotool search --sync --name \"BelbeTor input\" windowfocus --sync mousemove --window %1 20 30 click 1 click 3 click 4 key a Left Escape ctrl+v shift+b");
+                if (Robot == null) Robot = X11.Start("xdotool search --sync --name \"BelbeTor input\" windowfocus --sync mousemove --window %1 20 30 click 1 click 3 click 4 key a Left Escape ctrl+v shift+b Tab BackSpace Return Home End Prior Next Print F1 F12");
                 else if (Robot.HasExited && ++Quiet == 5) TheWindow.Close();
             };
             TheWindow.Run();
@@ -249,7 +267,8 @@ namespace BelbeTor.Tests
             List<string> Keys = Messages.Where(M => M.MyType >= PipeMessage.PipeMessageType.KeyPress && M.MyType <= PipeMessage.PipeMessageType.KeyUp).Select(M =>
                 M.MyType == PipeMessage.PipeMessageType.KeyPress ? "KeyPress " + (char)M.MyKeyPress :
                 M.MyType == PipeMessage.PipeMessageType.SpecialKeyPress ? "Special " + (eSpecialKey)M.MySpecialKeyPress : M.MyType + " " + (eKey)M.MyKeyAction).ToList();
-            Assert.Equal(new[] { "KeyPress a", "KeyDown Left", "KeyUp Left", "Special Escape", "KeyDown Control", "Special Paste", "KeyUp Control", "KeyDown Shift", "KeyPress B", "KeyUp Shift" }, Keys);
+            Assert.Equal(new[] { "KeyPress a", "KeyDown Left", "KeyUp Left", "Special Escape", "KeyDown Control", "Special Paste", "KeyUp Control", "KeyDown Shift", "KeyPress B", "KeyUp Shift",
+                                 "Special Tab", "Special Backspace", "Special Enter", "Special Home", "Special End", "Special PageUp", "Special PageDown", "Special Printscreen", "Special F1", "Special F12" }, Keys);
         }
 
         [Fact]

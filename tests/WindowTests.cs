@@ -264,9 +264,7 @@ namespace BelbeTor.Tests
             Assert.Contains(Messages, M => M.MyType == PipeMessage.PipeMessageType.MouseUp && M.MyMouseButton == (byte)MouseButton.Right);
             Assert.Contains(Messages, M => M.MyType == PipeMessage.PipeMessageType.MouseWheel && M.MyMouseWheel == 1);
 
-            List<string> Keys = Messages.Where(M => M.MyType >= PipeMessage.PipeMessageType.KeyPress && M.MyType <= PipeMessage.PipeMessageType.KeyUp).Select(M =>
-                M.MyType == PipeMessage.PipeMessageType.KeyPress ? "KeyPress " + (char)M.MyKeyPress :
-                M.MyType == PipeMessage.PipeMessageType.SpecialKeyPress ? "Special " + (eSpecialKey)M.MySpecialKeyPress : M.MyType + " " + (eKey)M.MyKeyAction).ToList();
+            List<string> Keys = X11.DescribeKeys(Messages);
             Assert.Equal(new[] { "KeyPress a", "KeyDown Left", "KeyUp Left", "Special Escape", "KeyDown Control", "Special Paste", "KeyUp Control", "KeyDown Shift", "KeyPress B", "KeyUp Shift",
                                  "Special Tab", "Special Backspace", "Special Enter", "Special Home", "Special End", "Special PageUp", "Special PageDown", "Special Printscreen", "Special F1", "Special F12" }, Keys);
         }
@@ -311,6 +309,17 @@ namespace BelbeTor.Tests
             Info.RedirectStandardOutput = true;
             Info.StandardOutputEncoding = System.Text.Encoding.UTF8;
             return Process.Start(Info);
+        }
+
+        /// <summary>
+        /// The key messages among TheMessages, one line each, e.g. "KeyDown Left" or "Special Tab".
+        /// </summary>
+        public static List<string> DescribeKeys(IEnumerable<PipeMessage> TheMessages)
+        {
+            return TheMessages.Where(M => M.MyType >= PipeMessage.PipeMessageType.KeyPress && M.MyType <= PipeMessage.PipeMessageType.KeyUp)
+                .Select(M =>
+                    M.MyType == PipeMessage.PipeMessageType.KeyPress ? "KeyPress " + (char)M.MyKeyPress :
+                    M.MyType == PipeMessage.PipeMessageType.SpecialKeyPress ? "Special " + (eSpecialKey)M.MySpecialKeyPress : M.MyType + " " + (eKey)M.MyKeyAction).ToList();
         }
     }
 }

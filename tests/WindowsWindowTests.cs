@@ -98,9 +98,7 @@ namespace BelbeTor.Tests
                 Assert.Contains(Messages, M => M.MyType == PipeMessage.PipeMessageType.MouseUp && M.MyMouseButton == (byte)Button);
             }
 
-            List<string> Keys = Messages.Where(M => M.MyType >= PipeMessage.PipeMessageType.KeyPress && M.MyType <= PipeMessage.PipeMessageType.KeyUp).Select(M =>
-                M.MyType == PipeMessage.PipeMessageType.KeyPress ? "KeyPress " + (char)M.MyKeyPress :
-                M.MyType == PipeMessage.PipeMessageType.SpecialKeyPress ? "Special " + (eSpecialKey)M.MySpecialKeyPress : M.MyType + " " + (eKey)M.MyKeyAction).ToList();
+            List<string> Keys = X11.DescribeKeys(Messages);
             Assert.Equal(new[] { "KeyPress a", "KeyDown Up", "KeyUp Up", "KeyDown Down", "KeyUp Down", "Special Escape", "Special Enter", "Special Backspace", "Special Tab",
                                  "Special F1", "Special F12", "Special PageUp", "Special PageDown", "KeyDown Control", "Special Copy", "KeyUp Control",
                                  "KeyDown Control", "Special Paste", "KeyUp Control", "KeyDown Shift", "KeyUp Shift" }, Keys);

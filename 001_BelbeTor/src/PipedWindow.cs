@@ -157,14 +157,13 @@ namespace BelbeTor
             try
             {
                 int Width = MyLastFrameWidth, Height = MyLastFrameHeight;
-                byte[] Pixels = (byte[])MyLastFrame.Clone();
-                for (int i = 3; i < Pixels.Length; i += 4) Pixels[i] = 255;
+                for (int i = 3; i < MyLastFrame.Length; i += 4) MyLastFrame[i] = 255;
 
                 using (Bitmap Shot = new Bitmap(Width, Height, PixelFormat.Format32bppArgb))
                 {
                     BitmapData Data = Shot.LockBits(new Rectangle(0, 0, Width, Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
                     // OpenGL's rows start at the bottom, the bitmap's at the top.
-                    for (int y = 0; y < Height; y++) Marshal.Copy(Pixels, 4 * Width * (Height - 1 - y), Data.Scan0 + y * Data.Stride, 4 * Width);
+                    for (int y = 0; y < Height; y++) Marshal.Copy(MyLastFrame, 4 * Width * (Height - 1 - y), Data.Scan0 + y * Data.Stride, 4 * Width);
                     Shot.UnlockBits(Data);
 
                     Shot.Save(TheSaveLocation, ImageFormat.Png);

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 
 using BelbeTor;
 using Xunit;
@@ -270,6 +271,22 @@ namespace BelbeTor.Tests
         }
 
         [Fact]
+        public void WindowManagersCloseEndsRun()
+        {
+            Window TheWindow = new Window(new Size(64, 48), "BelbeTor close", null);
+            int Updates = 0;
+            TheWindow.OnUpdate = TheSeconds =>
+            {
+                if (++Updates == 2) X11.AskToClose(X11.Start("xdotool search --sync --name \"BelbeTor close\"").StandardOutput.ReadLine());
+                // Run must end before this backstop.
+                if (Updates == 64) TheWindow.Close();
+            };
+            TheWindow.Run();
+
+            Assert.True(Updates < 64);
+        }
+
+        [Fact]
         public void ClipboardRoundTripsWithinAndWithOtherPrograms()
         {
             Window TheWindow = new Window(new Size(64, 48), "BelbeTor clipboard", null);
@@ -309,6 +326,28 @@ namespace BelbeTor.Tests
             Info.RedirectStandardOutput = true;
             Info.StandardOutputEncoding = System.Text.Encoding.UTF8;
             return Process.Start(Info);
+        }
+
+        [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr TheName);
+        [DllImport("libX11.so.6")] static extern long XInternAtom(IntPtr TheDisplay, string TheName, bool TheOnlyIfExists);
+        [DllImport("libX11.so.6")] static extern int XSendEvent(IntPtr TheDisplay, long TheWindow, bool ThePropagate, long TheMask, long[] TheEvent);
+        [DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr TheDisplay);
+
+        /// <summary>
+        /// Sends TheWindow the WM_DELETE_WINDOW message a window manager's close button sends: an
+        /// XClientMessageEvent, laid out in 64-bit words.
+        /// </summary>
+        public static void AskToClose(string TheWindow)
+        {
+            IntPtr Display = XOpenDisplay(IntPtr.Zero);
+            long[] Event = new long[24];
+            Event[0] = 33; // ClientMessage
+            Event[4] = long.Parse(TheWindow);
+            Event[5] = XInternAtom(Display, "WM_PROTOCOLS", false);
+            Event[6] = 32;
+            Event[7] = XInternAtom(Display, "WM_DELETE_WINDOW", false);
+            XSendEvent(Display, Event[4], false, 0, Event);
+            XCloseDisplay(Display);
         }
 
         /// <summary>

@@ -106,11 +106,11 @@ static void onKeyPress(XKeyEvent *TheEvent)
 {
     char Text[8];
     KeySym Sym;
-    int Character = 0;
+    int Key = 0;
 
     XLookupString(TheEvent, Text, sizeof(Text), &Sym, NULL);
-    if (keyAction(Sym)) enqueueKey(TypeKeyDown, keyAction(Sym));
-    else if (specialKey(Sym)) enqueueKey(TypeSpecialKeyPress, specialKey(Sym));
+    if ((Key = keyAction(Sym))) enqueueKey(TypeKeyDown, Key);
+    else if ((Key = specialKey(Sym))) enqueueKey(TypeSpecialKeyPress, Key);
     else if (TheEvent->state & ControlMask)
     {
         if (Sym == XK_c || Sym == XK_C) enqueueKey(TypeSpecialKeyPress, SpecialCopy);
@@ -119,10 +119,10 @@ static void onKeyPress(XKeyEvent *TheEvent)
     else
     {
         /* Latin-1 keysyms are their own character codes; Unicode keysyms carry theirs below 0x01000000. */
-        if ((Sym >= 0x20 && Sym <= 0x7e) || (Sym >= 0xa0 && Sym <= 0xff)) Character = (int)Sym;
-        else if ((Sym & 0xff000000) == 0x01000000 && (Sym & 0xffffff) <= 0xffff) Character = (int)(Sym & 0xffffff);
+        if ((Sym >= 0x20 && Sym <= 0x7e) || (Sym >= 0xa0 && Sym <= 0xff)) Key = (int)Sym;
+        else if ((Sym & 0xff000000) == 0x01000000 && (Sym & 0xffffff) <= 0xffff) Key = (int)(Sym & 0xffffff);
 
-        if (Character) enqueueKey(TypeKeyPress, (unsigned short)Character);
+        if (Key) enqueueKey(TypeKeyPress, (unsigned short)Key);
     }
 }
 
@@ -224,6 +224,7 @@ void createWindow(const char *title, int minWidth, int minHeight)
 void doEvents(void)
 {
     XEvent Event, Next;
+    int Key;
 
     while (MyWindow && XPending(MyDisplay))
     {
@@ -260,7 +261,7 @@ void doEvents(void)
                     XPeekEvent(MyDisplay, &Next);
                     if (Next.type == KeyPress && Next.xkey.time == Event.xkey.time && Next.xkey.keycode == Event.xkey.keycode) break;
                 }
-                if (keyAction(XLookupKeysym(&Event.xkey, 0))) enqueueKey(TypeKeyUp, keyAction(XLookupKeysym(&Event.xkey, 0)));
+                if ((Key = keyAction(XLookupKeysym(&Event.xkey, 0)))) enqueueKey(TypeKeyUp, Key);
                 break;
         }
     }

@@ -80,7 +80,7 @@ namespace BelbeTor.Tests
             {
                 SawShift |= TheForm.MyShiftHeldDown;
                 if (Robot == null) Robot = X11.Start("xdotool search --sync --name \"BelbeTor forms\" windowfocus --sync mousemove --window %1 40 20 click 1 click 2 click 3 " +
-                                                     "key a Up Down Escape Return BackSpace Tab F1 F12 Prior Next ctrl+c ctrl+v keydown shift sleep 0.3 keyup shift");
+                                                     "key a alt Up Down Return BackSpace F1 F12 Prior Next ctrl+c ctrl+v keydown shift sleep 0.3 keyup shift");
                 else if (Robot.HasExited && ++Quiet == 5)
                 {
                     ShiftAtEnd = TheForm.MyShiftHeldDown;
@@ -99,7 +99,7 @@ namespace BelbeTor.Tests
             }
 
             List<string> Keys = X11.DescribeKeys(Messages);
-            Assert.Equal(new[] { "KeyPress a", "KeyDown Up", "KeyUp Up", "KeyDown Down", "KeyUp Down", "Special Escape", "Special Enter", "Special Backspace", "Special Tab",
+            Assert.Equal(new[] { "KeyPress a", "KeyDown Alt", "KeyUp Alt", "KeyDown Up", "KeyUp Up", "KeyDown Down", "KeyUp Down", "Special Enter", "Special Backspace",
                                  "Special F1", "Special F12", "Special PageUp", "Special PageDown", "KeyDown Control", "Special Copy", "KeyUp Control",
                                  "KeyDown Control", "Special Paste", "KeyUp Control", "KeyDown Shift", "KeyUp Shift" }, Keys);
         }

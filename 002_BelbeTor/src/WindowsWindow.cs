@@ -134,7 +134,7 @@ namespace BelbeTor
 
             MyForm.ClientSize = new System.Drawing.Size(TheMinimumWidth, TheMinimumHeight);
             MyForm.Text = TheTitle;
-            string Path = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).AbsolutePath), MyIconFilename);
+            string Path = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath), MyIconFilename);
             if (File.Exists(Path))
                 MyForm.Icon = new System.Drawing.Icon(Path);
             MyForm.ImeMode = ImeMode.On;
@@ -162,7 +162,7 @@ namespace BelbeTor
 
             MyControlHandle = MyForm.Handle;
 
-            SetupWin32();
+            if (!SetupWin32()) return false;
 
             MyForm.Show();
 
@@ -189,17 +189,19 @@ namespace BelbeTor
             NewMessage.MySpecialKeyPress = (byte)TheSpecialKey;
             MyEvents.Enqueue(NewMessage);
         }
-        private void SetupWin32()
+        private bool SetupWin32()
         {
 
             // Win32.SetupWin32Context is imported with SetLastError, which lets GetLastWin32Error
             // report why it failed. Application.Exit does not stop Run, which loops until the
-            // closing event sets MyIsClosed.
+            // closing event sets MyIsClosed, so the failure is also handed back to CreateWindow.
             if (!Win32.SetupWin32Context(MyControlHandle, ref MyOpenGLContext))
             {
                 MessageBox.Show("Error setting up OpenGL: " + new Win32Exception(Marshal.GetLastWin32Error()).Message, "Pixel Champions - Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 Application.Exit();
+                return false;
             }
+            return true;
         }
         public override void Run()
         {
@@ -294,7 +296,7 @@ namespace BelbeTor
                 if (e.KeyCode == System.Windows.Forms.Keys.ShiftKey)
                     EnqueueKeyUp(eKey.Shift);
                 else
-                    if (e.KeyCode == System.Windows.Forms.Keys.Alt)
+                    if (e.KeyCode == System.Windows.Forms.Keys.Menu)
                         EnqueueKeyUp(eKey.Alt);
                     else
                         if (e.KeyCode == System.Windows.Forms.Keys.Left)
@@ -333,7 +335,7 @@ namespace BelbeTor
                 if (e.KeyCode == System.Windows.Forms.Keys.ShiftKey)
                     EnqueueKeyDown(eKey.Shift);
                 else
-                    if (e.KeyCode == System.Windows.Forms.Keys.Alt)
+                    if (e.KeyCode == System.Windows.Forms.Keys.Menu)
                         EnqueueKeyDown(eKey.Alt);
                     else
                         if (e.KeyCode == System.Windows.Forms.Keys.Left)

@@ -54,7 +54,7 @@ namespace BelbeTor.Tests
 
         /// <summary>
         /// An 8x8 atlas: "quad" is 2x2 at (0,0), red and green over blue and white; "dot" is the
-        /// white pixel alone.
+        /// white pixel alone; "half" is a half-transparent white pixel at (2,0).
         /// </summary>
         static void UploadTestAtlas(Window TheWindow, int TheSize = 8, params string[] TheNames)
         {
@@ -63,15 +63,16 @@ namespace BelbeTor.Tests
             Atlas.SetPixel(1, 0, Green);
             Atlas.SetPixel(0, 1, Blue);
             Atlas.SetPixel(1, 1, White);
+            Atlas.SetPixel(2, 0, Color.FromArgb(128, White));
 
-            if (TheNames.Length == 0) TheNames = new[] { "quad", "dot" };
+            if (TheNames.Length == 0) TheNames = new[] { "quad", "dot", "half" };
             MemoryStream Index = new MemoryStream();
             BinaryWriter Writer = new BinaryWriter(Index);
             Writer.Write(TheNames.Length);
             foreach (string Name in TheNames)
             {
                 Writer.Write(Name);
-                foreach (int Value in Name == "quad" ? new[] { 0, 0, 2, 2 } : new[] { 1, 1, 1, 1 }) Writer.Write(Value);
+                foreach (int Value in Name == "quad" ? new[] { 0, 0, 2, 2 } : Name == "half" ? new[] { 2, 0, 1, 1 } : new[] { 1, 1, 1, 1 }) Writer.Write(Value);
             }
             Index.Position = 0;
 
@@ -140,6 +141,8 @@ namespace BelbeTor.Tests
                 TheWindow.Draw(Quad, new Rectangle(20, 0, 4, 4));
                 TheWindow.Draw(TheWindow.GetSpriteByName("dot"), 26, 0, Blue);
                 TheWindow.Draw(Quad, new Rectangle(1, 1, 1, 1), new Rectangle(28, 0, 1, 1), Green, Green, Green, Green);
+                TheWindow.FillRectangle(new Rectangle(30, 0, 1, 1), Blue);
+                TheWindow.Draw(TheWindow.GetSpriteByName("half"), 30, 0);
             }, TheWindow => { UploadTestAtlas(TheWindow); Owner = TheWindow; });
 
             Assert.True(Owner.DoesSpriteNameExist("dot"));
@@ -154,6 +157,9 @@ namespace BelbeTor.Tests
             Assert.Equal(new[] { Green, Black }, new[] { At(Shot, 16, 0), At(Shot, 17, 0) });
             Assert.Equal(new[] { Red, Red, Green, White }, new[] { At(Shot, 20, 0), At(Shot, 21, 1), At(Shot, 22, 0), At(Shot, 23, 3) });
             Assert.Equal(new[] { Blue, Green }, new[] { At(Shot, 26, 0), At(Shot, 28, 0) });
+            // Half-transparent white over blue weighs both halves alike.
+            Color Half = At(Shot, 30, 0);
+            Assert.True(Math.Abs(Half.R - 128) < 3 && Math.Abs(Half.G - 128) < 3 && Half.B > 250, Half.ToString());
         }
 
         [Fact]

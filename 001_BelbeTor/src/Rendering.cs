@@ -89,7 +89,7 @@ namespace BelbeTor
         {
             TheTexture = OpenGL.glGenerateTexture();
 
-            if (TheTexture < 0)
+            if (TheTexture == 0)
             {
                 throw new Exception("OpenGL failed to allocate a new " + TheSize + "x" + TheSize +
                                     " texture.");
@@ -115,10 +115,17 @@ namespace BelbeTor
             if (TheBGRAPixels.Length != 4 * TheRectangle.Width * TheRectangle.Height)
                 throw new Exception("Insufficient pixels to update the specified rectangle.");
 
+            // The window's blend adds the source colour in full, so the straight colour bytes are
+            // weighted by their pixel's alpha here: B,G,R,A of 255,255,255,128 upload as
+            // 128,128,128,128. The caller's array is left as it is.
+            byte[] Premultiplied = new byte[TheBGRAPixels.Length];
+            for (int i = 0; i < TheBGRAPixels.Length; i++)
+                Premultiplied[i] = i % 4 == 3 ? TheBGRAPixels[i] : (byte)(TheBGRAPixels[i] * TheBGRAPixels[i - i % 4 + 3] / 255);
+
             OpenGL.glBindTexture(OpenGL.TextureTarget.Texture2D, MyTextureID);
             OpenGL.glTexSubImage2D(OpenGL.TextureTarget.Texture2D, 0, TheRectangle.Left, TheRectangle.Top,
                 TheRectangle.Width, TheRectangle.Height, OpenGL.PixelFormat.Bgra,
-                Window.MyPixelType, TheBGRAPixels);
+                Window.MyPixelType, Premultiplied);
         }
 
         public void Delete()

@@ -75,9 +75,14 @@ namespace BelbeTor
             // Ugly hack
             protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
             {
-                // This combination returns true here so Windows Forms handles it no further.
+                // This combination (the Alt key: Menu with the Alt modifier) returns true here so
+                // Windows Forms handles it no further. The message then never reaches KeyDown, so
+                // that event is raised here.
                 if (keyData == (Keys.RButton | Keys.ShiftKey | Keys.Alt))
+                {
+                    OnKeyDown(new KeyEventArgs(keyData));
                     return true;
+                }
                 else
                 if (keyData == Keys.F10) // Stop F10 from activating the window menu
                 {

@@ -31,9 +31,6 @@ namespace BelbeTor
         /// </summary>
         const double MyTranslateAmount = 0.375;
 
-        /// <summary>
-        /// MyWidth, MyHeight, MyPixW and MyPixH divide by a literal 2, not by this constant.
-        /// </summary>
         public const int MyScale = 2;
 
         /// <summary>
@@ -138,8 +135,8 @@ namespace BelbeTor
             get
             {
                 int Width;
-                if (MyWindow.MyClientSizeWidth % 2 == 0) Width = MyWindow.MyClientSizeWidth / 2;
-                else Width = MyWindow.MyClientSizeWidth / 2 + 1;
+                if (MyWindow.MyClientSizeWidth % MyScale == 0) Width = MyWindow.MyClientSizeWidth / MyScale;
+                else Width = MyWindow.MyClientSizeWidth / MyScale + 1;
                 
                 return Width < MyMinimumSize.Width ? MyMinimumSize.Width : Width;
             }
@@ -150,8 +147,8 @@ namespace BelbeTor
             get
             {
                 int Height;
-                if (MyWindow.MyClientSizeHeight % 2 == 0) Height = MyWindow.MyClientSizeHeight / 2;
-                else Height = MyWindow.MyClientSizeHeight / 2 + 1;
+                if (MyWindow.MyClientSizeHeight % MyScale == 0) Height = MyWindow.MyClientSizeHeight / MyScale;
+                else Height = MyWindow.MyClientSizeHeight / MyScale + 1;
 
                 return Height < MyMinimumSize.Height ? MyMinimumSize.Height : Height;
             }
@@ -176,7 +173,7 @@ namespace BelbeTor
             int PixH = MyPixH;
             // A transparent clear colour lets areas the overlay did not touch leave the layers
             // below visible under this blend mode.
-            Color TheBackColor = Color.FromArgb(0, 0, 0, 0);
+            Color BackColor = Color.FromArgb(0, 0, 0, 0);
 
             SetProjection();
             // The texture must already cover PixW by PixH before CopyToOffscreen runs, as that
@@ -193,7 +190,7 @@ namespace BelbeTor
                 //Clear the backbuffer so AddAlpha works as intended.
                 //May not be needed if my projection is right
                 OpenGL.glCheckError();
-                OpenGL.glClearColor(TheBackColor);
+                OpenGL.glClearColor(BackColor);
                 OpenGL.glClear(ClearBufferMask.ColorBufferBit);
             }
             bool HasRenderedAlpha = false;
@@ -203,7 +200,7 @@ namespace BelbeTor
                 //Clear the backbuffer so AddAlpha works as intended.
                 //May not be needed if my projection is right
                 OpenGL.glCheckError();
-                OpenGL.glClearColor(TheBackColor);
+                OpenGL.glClearColor(BackColor);
                 OpenGL.glClear(ClearBufferMask.ColorBufferBit);
             }
 
@@ -221,7 +218,7 @@ namespace BelbeTor
             MyWindow.SwapBuffers();
 
             OpenGL.glCheckError();
-            OpenGL.glClearColor(TheBackColor);
+            OpenGL.glClearColor(BackColor);
             OpenGL.glClear(ClearBufferMask.ColorBufferBit);
         }
 
@@ -319,9 +316,9 @@ namespace BelbeTor
         {
             // Rectangle.IsEmpty is true only when X, Y, Width and Height are all zero. A rectangle
             // at (5,5) with zero size still turns scissoring on, with no area.
-            if (TheRectangle.IsEmpty) OpenGL.glDisable (FrostInvokes.OpenGL.EnableCapp.ScissorTest);
+            if (TheRectangle.IsEmpty) OpenGL.glDisable (EnableCapp.ScissorTest);
             else {
-                OpenGL.glEnable (FrostInvokes.OpenGL.EnableCapp.ScissorTest);
+                OpenGL.glEnable (EnableCapp.ScissorTest);
                 // glScissor's origin is the bottom-left corner, so Bottom is flipped. With a
                 // client height of 600, a rectangle with top 10 and height 20 gives a scissor y of
                 // 570.
@@ -335,8 +332,8 @@ namespace BelbeTor
         /// Unlike MyWidth, this is not clamped to the minimum size. It is the region actually drawn
         /// and copied each frame.
         /// </summary>
-        int MyPixW { get { return IntegerRoundUp(MyWindow.MyClientSizeWidth, 2); } }
-        int MyPixH { get { return IntegerRoundUp(MyWindow.MyClientSizeHeight, 2); } }
+        int MyPixW { get { return IntegerRoundUp(MyWindow.MyClientSizeWidth, MyScale); } }
+        int MyPixH { get { return IntegerRoundUp(MyWindow.MyClientSizeHeight, MyScale); } }
 
         void CheckIfWeNeedToResizeOffscreenBuffer (Texture TheTexture)
         {
@@ -492,7 +489,7 @@ namespace BelbeTor
             if (TheRectangle.Width == 0 || TheRectangle.Height == 0) return;
 			// Texturing is off for the plain quad and switched back on afterwards, because the
 			// sprite draws expect it enabled.
-			OpenGL.glDisable (FrostInvokes.OpenGL.EnableCapp.Texture2D);
+			OpenGL.glDisable (EnableCapp.Texture2D);
             OpenGL.glBegin(BeginMode.Quads);
 
             //Left, Top
@@ -510,7 +507,7 @@ namespace BelbeTor
 
             OpenGL.glEnd();
             OpenGL.glCheckError();
-			OpenGL.glEnable (FrostInvokes.OpenGL.EnableCapp.Texture2D);
+			OpenGL.glEnable (EnableCapp.Texture2D);
         }
 
         /// <summary>
@@ -520,7 +517,7 @@ namespace BelbeTor
         public void FillRectangle(Rectangle TheRectangle, Color TheTopLeft, Color TheTopRight, Color TheBottomLeft, Color TheBottomRight)
         {
             if (TheRectangle.Width == 0 || TheRectangle.Height == 0) return;
-			OpenGL.glDisable (FrostInvokes.OpenGL.EnableCapp.Texture2D);
+			OpenGL.glDisable (EnableCapp.Texture2D);
             OpenGL.glBegin(BeginMode.Quads);
 
             //Left, Top
@@ -541,7 +538,7 @@ namespace BelbeTor
 
             OpenGL.glEnd();
             OpenGL.glCheckError();
-			OpenGL.glEnable (FrostInvokes.OpenGL.EnableCapp.Texture2D);
+			OpenGL.glEnable (EnableCapp.Texture2D);
         }
 
         public void DrawPoints(Coordinate[] TheCoordinates, Color TheColor, int TheLength)
@@ -604,33 +601,33 @@ namespace BelbeTor
         
         public void DrawVerticalLine (int TheX, int TheY1, int TheY2, Color TheColor)
         {
-            int NewTY1 = Math.Min(TheY1, TheY2);
+            int Top = Math.Min(TheY1, TheY2);
             // Both endpoints are included: Y1 = 3 and Y2 = 7 give a height of 5.
             int Distance = 1 + Math.Abs(TheY2 - TheY1);
-            FillRectangle(new Rectangle(TheX, NewTY1, 1, Distance), TheColor);
+            FillRectangle(new Rectangle(TheX, Top, 1, Distance), TheColor);
         }
         
         public void DrawVerticalLine (int TheX, int TheY1, int TheY2, Color TheColor1, Color TheColor2)
         {
-            int NewTY1 = Math.Min(TheY1, TheY2);
+            int Top = Math.Min(TheY1, TheY2);
             int Distance = 1 + Math.Abs(TheY2 - TheY1);
             if (TheY2 < TheY1) Swap(ref TheColor1, ref TheColor2);
-            FillRectangle(new Rectangle(TheX, NewTY1, 1, Distance), TheColor1, TheColor1, TheColor2, TheColor2);
+            FillRectangle(new Rectangle(TheX, Top, 1, Distance), TheColor1, TheColor1, TheColor2, TheColor2);
         }
         
         public void DrawHorizontalLine (int TheX1, int TheX2, int TheY, Color TheColor)
         {
-            int NewTX1 = Math.Min(TheX1, TheX2);
+            int Left = Math.Min(TheX1, TheX2);
             int Distance = 1 + Math.Abs(TheX2 - TheX1);
-            FillRectangle(new Rectangle(NewTX1, TheY, Distance, 1), TheColor);
+            FillRectangle(new Rectangle(Left, TheY, Distance, 1), TheColor);
         }
         
         public void DrawHorizontalLine (int TheX1, int TheX2, int TheY, Color TheColor1, Color TheColor2)
         {
-            int NewTX1 = Math.Min(TheX1, TheX2);
+            int Left = Math.Min(TheX1, TheX2);
             int Distance = 1 + Math.Abs(TheX2 - TheX1);
             if (TheX2 < TheX1) Swap(ref TheColor1, ref TheColor2);
-            FillRectangle(new Rectangle(NewTX1, TheY, Distance, 1), TheColor1, TheColor2, TheColor1, TheColor2);
+            FillRectangle(new Rectangle(Left, TheY, Distance, 1), TheColor1, TheColor2, TheColor1, TheColor2);
         }
 
         public void DrawPoints(Coordinate[] TheCoordinates, Color TheColor) { DrawPoints(TheCoordinates, TheColor, TheCoordinates.Length); }
@@ -753,8 +750,8 @@ namespace BelbeTor
 
             // Every sprite from this atlas shares the one texture created below.
             byte[] BMPData = BitmapToByteArray(TheBitmap);
-            Texture TempTexture = new Texture(TheBitmap.Width);
-            TempTexture.Update(new Rectangle(0, 0, TheBitmap.Width, TheBitmap.Height), BMPData);
+            Texture AtlasTexture = new Texture(TheBitmap.Width);
+            AtlasTexture.Update(new Rectangle(0, 0, TheBitmap.Width, TheBitmap.Height), BMPData);
             
             // The index is an Int32 count, then for each entry a length-prefixed string followed
             // by Left, Top, Width and Height as Int32.
@@ -766,7 +763,7 @@ namespace BelbeTor
                 int Top = TheIndex.ReadInt32();
                 int Width = TheIndex.ReadInt32();
                 int Height = TheIndex.ReadInt32();
-                Sprite NewSprite = new Sprite(TempTexture, new Rectangle(Left, Top, Width, Height));
+                Sprite NewSprite = new Sprite(AtlasTexture, new Rectangle(Left, Top, Width, Height));
                 // A duplicate name, even one from an earlier atlas, throws here after the earlier
                 // entries were already added.
                 MySpriteNames.Add(Name, NewSprite);

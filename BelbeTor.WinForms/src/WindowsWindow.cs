@@ -213,7 +213,7 @@ namespace BelbeTor
             Stopwatch DeltaSW = new Stopwatch();
             DeltaSW.Start();
 
-            double MyDeltaTime = 0.0d;
+            double DeltaTime = 0.0d;
             while (MyStillOpen)
             {
                 Application.DoEvents();
@@ -221,31 +221,30 @@ namespace BelbeTor
                 // Elapsed time accumulates across loop passes, so the sleep branch never loses
                 // time. The stopwatch is reset right after reading, so each pass adds only the
                 // time since the last read.
-                MyDeltaTime += (double)DeltaSW.ElapsedTicks / (double)Stopwatch.Frequency;
+                DeltaTime += (double)DeltaSW.ElapsedTicks / Stopwatch.Frequency;
                 DeltaSW.Reset();
                 DeltaSW.Start();
 
                 // 0.03125 s is 1/32 s, so update and draw run at most about 32 times per second.
                 // The delta passed in is at least that long, and longer if a pass ran late.
-                if (MyDeltaTime > 0.03125)
+                if (DeltaTime > 0.03125)
                 {
-                    MyUpdateFrame(MyDeltaTime);
+                    MyUpdateFrame(DeltaTime);
 
                     // Update still runs while minimized; only drawing is skipped.
                     if (MyCanRender)
-                        MyRenderFrame(MyDeltaTime);
+                        MyRenderFrame(DeltaTime);
 
                     // The delta is reset only after both callbacks have seen it, so render gets
                     // the same value as update.
-                    MyDeltaTime = 0.0;
+                    DeltaTime = 0.0;
                 }
                 else
                 {
                     // Sleeps for the rest of the 1/32 s slot. Example: 0.010 s elapsed gives
                     // (int)(1000 * 0.02125) = 21 ms. The cast truncates, so the loop can wake
                     // slightly early and sleep again.
-                    int Difference = (int)(1000.0d * (0.03125 - MyDeltaTime));
-                    System.Threading.Thread.Sleep(Difference);
+                    System.Threading.Thread.Sleep((int)(1000.0d * (0.03125 - DeltaTime)));
                 }
             }
         }
@@ -275,10 +274,10 @@ namespace BelbeTor
             {
                 if (e.KeyChar >= ' ')
                 {
-                    PipeMessage TheMessage = new PipeMessage();
-                    TheMessage.MyType = PipeMessage.PipeMessageType.KeyPress;
-                    TheMessage.MyKeyPress = e.KeyChar;
-                    MyEvents.Enqueue(TheMessage);
+                    PipeMessage NewMessage = new PipeMessage();
+                    NewMessage.MyType = PipeMessage.PipeMessageType.KeyPress;
+                    NewMessage.MyKeyPress = e.KeyChar;
+                    MyEvents.Enqueue(NewMessage);
                 }
             }
 
@@ -404,8 +403,8 @@ namespace BelbeTor
             // Client pixel coordinates are halved before queuing, so the engine works in units of
             // two pixels. Example: a click at (301, 120) becomes (150, 60). Mouse down, up and
             // move must all use the same divisor.
-            NewMessage.MyPointX = e.X / 2;
-            NewMessage.MyPointY = e.Y / 2;
+            NewMessage.MyPointX = e.X / Window.MyScale;
+            NewMessage.MyPointY = e.Y / Window.MyScale;
             NewMessage.MyMouseButton = (byte)ConvertMouseButton(e.Button);
             MyEvents.Enqueue(NewMessage);
         }
@@ -413,8 +412,8 @@ namespace BelbeTor
         {
             PipeMessage NewMessage = new PipeMessage();
             NewMessage.MyType = PipeMessage.PipeMessageType.MouseDown;
-            NewMessage.MyPointX = e.X / 2;
-            NewMessage.MyPointY = e.Y / 2;
+            NewMessage.MyPointX = e.X / Window.MyScale;
+            NewMessage.MyPointY = e.Y / Window.MyScale;
             NewMessage.MyMouseButton = (byte)ConvertMouseButton(e.Button);
             MyEvents.Enqueue(NewMessage);
         }
@@ -422,8 +421,8 @@ namespace BelbeTor
         {
             PipeMessage NewMessage = new PipeMessage();
             NewMessage.MyType = PipeMessage.PipeMessageType.MouseMove;
-            NewMessage.MyPointX = e.X / 2;
-            NewMessage.MyPointY = e.Y / 2;
+            NewMessage.MyPointX = e.X / Window.MyScale;
+            NewMessage.MyPointY = e.Y / Window.MyScale;
             MyEvents.Enqueue(NewMessage);
         }
         public override void Close()
